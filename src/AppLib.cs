@@ -270,6 +270,45 @@ public unsafe partial class Nffmpeg : IDisposable
 	}
 	public unsafe class NScreenRecorder : IDisposable
 	{
+		public NScreenRecorder(string fileName, NRecordType recordType, IntPtr hwnd, int x, int y, int width, int height, int frameRate, NAVPixelFormat pixelFormat)
+		{
+			CScreenshotCapture* screenshotCapture = (CScreenshotCapture*)Module1.@new((uint)sizeof(CScreenshotCapture));
+			this.m_pscreenshotCapture = Module1.yi(screenshotCapture, this.TranslateRecordType(recordType), hwnd, x, y, width, height);
+			using (msclr.interop.marshal_context context = new msclr.interop.marshal_context())
+			{
+				char* nativeFileName;
+				context._clean_up_list.AddLast(new msclr.interop.MarshaledString(&nativeFileName, fileName));
+				CffmpegEncoder* ffmpegEncoder = (CffmpegEncoder*)Module1.@new((uint)sizeof(CffmpegEncoder));
+				this.m_pffmpegEncoder = Module1.tk(ffmpegEncoder, nativeFileName, width, height, frameRate, pixelFormat);
+			}
+			this.m_videoFrameRate = frameRate;
+			this.m_screenCaptureAutoResetEvent = new AutoResetEvent(false);
+			this.m_videoEncodeAutoResetEvent = new AutoResetEvent(false);
+		}
+
+		public void Start()
+		{
+			this.m_isRunning = true;
+			this.m_threadCaptureScreen = new Thread(this.ThreadCaptureScreen);
+			this.m_threadEncodeVideo = new Thread(this.ThreadEncodeVideo);
+			this.m_threadCaptureScreen.Start();
+			this.m_threadEncodeVideo.Start();
+			this.m_videoCaptureTimer = new System.Timers.Timer(1000.0 / this.m_videoFrameRate);
+			this.m_videoCaptureTimer.Elapsed += this.OnTimerEvent;
+			this.m_videoCaptureTimer.Start();
+		}
+
+		public void Stop()
+		{
+			this.m_isRunning = false;
+			this.m_videoCaptureTimer.Stop();
+			// One more Set each, so that both workers wake, see m_isRunning cleared and end.
+			this.m_screenCaptureAutoResetEvent.Set();
+			this.m_videoEncodeAutoResetEvent.Set();
+			this.m_threadCaptureScreen.Join();
+			this.m_threadEncodeVideo.Join();
+		}
+
 		private void OnTimerEvent(object source, ElapsedEventArgs e)
 		{
 			// One timer tick releases each worker once. AutoResetEvent does not count, so ticks
@@ -394,7 +433,13 @@ public unsafe partial class Nffmpeg : IDisposable
 
 		public int EncodeVideoSample(byte[] rgbBuffer, int frameStride)
 		{
-			return 0;
+			lock (this)
+			{
+				fixed (byte* pixels = rgbBuffer)
+				{
+					return Module1.ts(this.m_pffmpegEncoder, frameStride, DateTime.Now.Ticks, pixels);
+				}
+			}
 		}
 
 		public void Test()
@@ -468,7 +513,7 @@ public unsafe partial class Nffmpeg : IDisposable
 
 		public static void RemoveMouseHook()
 		{
-			Module1.vf();
+			Module1.vg();
 		}
 
 		public unsafe static IntPtr GetDesktopWindowPtr()
