@@ -94,9 +94,11 @@ internal static unsafe class Win32
 			hook = (IntPtr)(++s_lastHook);
 			s_hooks[hook] = proc;
 		}
+		// The pointer's place at install, so a move right after SetWindowsHookEx returns is reported.
+		int* start = stackalloc int[2];
+		long last = QueryPointer(start);
 		new Thread(() =>
 		{
-			long last = long.MinValue;
 			int* point = stackalloc int[2];
 			while (true)
 			{
@@ -106,12 +108,8 @@ internal static unsafe class Win32
 					{
 						return;
 					}
-					lock (s_xLock)
-					{
-						XQueryPointer(s_display, XDefaultRootWindow(s_display), out _, out _, out point[0], out point[1], out _, out _, out _);
-					}
-					long now = *(long*)point;
-					if (last != long.MinValue && now != last)
+					long now = QueryPointer(point);
+					if (now != last)
 					{
 						proc(0, (IntPtr)WM_MOUSEMOVE, (IntPtr)point);
 					}
@@ -121,6 +119,15 @@ internal static unsafe class Win32
 			}
 		}) { IsBackground = true }.Start();
 		return hook;
+	}
+
+	private static long QueryPointer(int* point)
+	{
+		lock (s_xLock)
+		{
+			XQueryPointer(s_display, XDefaultRootWindow(s_display), out _, out _, out point[0], out point[1], out _, out _, out _);
+		}
+		return *(long*)point;
 	}
 
 	public static bool UnhookWindowsHookEx(IntPtr hhk)

@@ -25,6 +25,13 @@ public class RecorderTests
 	// Blue from (0, 0) to (150, 150), red from (100, 100) to (300, 300) above it, green from (700, 400) to (900, 600).
 	private static readonly IntPtr Blue = Window(0, 0, 150, 0x0000FF), Red = Window(100, 100, 200, 0xFF0000), Green = Window(700, 400, 200, 0x00FF00);
 
+	static RecorderTests()
+	{
+		// The windows are made before any test, even one run alone; and the recorder's timer, on
+		// the thread pool, is not held up while test threads block the pool's few threads.
+		ThreadPool.SetMinThreads(16, 16);
+	}
+
 	private static IntPtr Window(int x, int y, uint size, ulong colour)
 	{
 		IntPtr window = XCreateSimpleWindow(Display, Root, x, y, size, size, 0, 0, colour);
