@@ -71,7 +71,7 @@ namespace msclr
 					{
 						// Frees the buffer on both the dispose path and the finalizer path. _ptr
 						// is left as it is afterwards.
-						Module1.ach((void*)ptr);
+						Module1.FreeBuffer((void*)ptr);
 					}
 				}
 				else
@@ -91,7 +91,7 @@ namespace msclr
 				sbyte* ptr = this._ptr;
 				if (ptr != null)
 				{
-					Module1.ach((void*)ptr);
+					Module1.FreeBuffer((void*)ptr);
 				}
 			}
 
@@ -159,7 +159,7 @@ namespace std
 		[SpecialName]
 		public unsafe static void Assign(NativeValueB* target, NativeValueB* source)
 		{
-			Module1.adg(target, source);
+			Module1.AssignNativeValueB(target, source);
 		}
 	}
 
@@ -168,7 +168,7 @@ namespace std
 		[SpecialName]
 		public unsafe static void Assign(NativeValueC* target, NativeValueC* source)
 		{
-			Module1.abi(target, source);
+			Module1.AssignNativeValueC(target, source);
 		}
 	}
 
@@ -219,17 +219,18 @@ public unsafe partial class Nffmpeg : IDisposable
 	{
 		public Nffmpeg()
 		{
-			// Allocates 72 raw bytes for the native object, then constructs it in place with sg.
+			// Allocates 72 raw bytes for the native object, then constructs it in place with
+			// ConstructFfmpeg.
 			Cffmpeg* ptr = (Cffmpeg*)Module1.@new(72U);
-			// The flag is set on both branches, so the finally deletes the block only when sg
-			// throws.
+			// The flag is set on both branches, so the finally deletes the block only when
+			// ConstructFfmpeg throws.
 			bool flag = false;
 			try
 			{
 				Cffmpeg* pffmpeg;
 				if (ptr != null)
 				{
-					pffmpeg = Module1.sg(ptr);
+					pffmpeg = Module1.ConstructFfmpeg(ptr);
 					flag = true;
 				}
 				else
@@ -252,12 +253,12 @@ public unsafe partial class Nffmpeg : IDisposable
 
 		public void Test()
 		{
-			Module1.sw(this.m_pffmpeg);
+			Module1.TestFfmpeg(this.m_pffmpeg);
 		}
 
 		public void CloseContext()
 		{
-			Module1.sn(this.m_pffmpeg);
+			Module1.CloseFfmpegContext(this.m_pffmpeg);
 		}
 
 		public void Dispose()
@@ -273,13 +274,13 @@ public unsafe partial class Nffmpeg : IDisposable
 		public NScreenRecorder(string fileName, NRecordType recordType, IntPtr hwnd, int x, int y, int width, int height, int frameRate, NAVPixelFormat pixelFormat)
 		{
 			CScreenshotCapture* screenshotCapture = (CScreenshotCapture*)Module1.@new((uint)sizeof(CScreenshotCapture));
-			this.m_pscreenshotCapture = Module1.yi(screenshotCapture, this.TranslateRecordType(recordType), hwnd, x, y, width, height);
+			this.m_pscreenshotCapture = Module1.ConstructScreenshotCapture(screenshotCapture, this.TranslateRecordType(recordType), hwnd, x, y, width, height);
 			using (msclr.interop.marshal_context context = new msclr.interop.marshal_context())
 			{
 				char* nativeFileName;
 				context._clean_up_list.AddLast(new msclr.interop.MarshaledString(&nativeFileName, fileName));
 				CffmpegEncoder* ffmpegEncoder = (CffmpegEncoder*)Module1.@new((uint)sizeof(CffmpegEncoder));
-				this.m_pffmpegEncoder = Module1.tk(ffmpegEncoder, nativeFileName, width, height, frameRate, pixelFormat);
+				this.m_pffmpegEncoder = Module1.ConstructEncoder(ffmpegEncoder, nativeFileName, width, height, frameRate, pixelFormat);
 			}
 			this.m_videoFrameRate = frameRate;
 			this.m_screenCaptureAutoResetEvent = new AutoResetEvent(false);
@@ -330,7 +331,7 @@ public unsafe partial class Nffmpeg : IDisposable
 					DateTime dateTime = DateTime.Now;
 					// The timestamp is local time in 100 ns ticks. For example, a 30 fps timer
 					// spaces captures about 333,333 ticks apart.
-					Module1.ym(this.m_pscreenshotCapture, dateTime.Ticks);
+					Module1.CaptureScreenshot(this.m_pscreenshotCapture, dateTime.Ticks);
 				}
 			}
 		}
@@ -342,7 +343,7 @@ public unsafe partial class Nffmpeg : IDisposable
 			while (this.m_isRunning)
 			{
 				this.m_videoEncodeAutoResetEvent.WaitOne();
-				CImageBuffer* imageBufferPtr = Module1.yo(this.m_pscreenshotCapture);
+				CImageBuffer* imageBufferPtr = Module1.LockFrame(this.m_pscreenshotCapture);
 				object obj = this;
 				Monitor.Enter(obj);
 				try
@@ -353,15 +354,16 @@ public unsafe partial class Nffmpeg : IDisposable
 						// byte 8. Changing the native CImageBuffer layout breaks this call
 						// silently. The encode call runs under the lock on this, so it never
 						// overlaps other code that locks this instance.
-						Module1.ts(this.m_pffmpegEncoder, *(int*)imageBufferPtr, *(long*)((byte*)imageBufferPtr + 8), Module1.yk(this.m_pscreenshotCapture));
+						Module1.EncodeFrame(this.m_pffmpegEncoder, *(int*)imageBufferPtr, *(long*)((byte*)imageBufferPtr + 8), Module1.GetFramePixels(this.m_pscreenshotCapture));
 					}
 				}
 				finally
 				{
 					Monitor.Exit(obj);
-					// Runs in finally, outside the lock, on every pass, including when yo returned
-					// null or ts threw. Each yo call is therefore always paired with a yp call.
-					Module1.yp(this.m_pscreenshotCapture);
+					// Runs in finally, outside the lock, on every pass, including when LockFrame
+					// returned null or EncodeFrame threw. Each LockFrame call is therefore always
+					// paired with an UnlockFrame call.
+					Module1.UnlockFrame(this.m_pscreenshotCapture);
 				}
 			}
 		}
@@ -397,21 +399,21 @@ public unsafe partial class Nffmpeg : IDisposable
 			CScreenshotCapture* screenshotCapture = this.m_pscreenshotCapture;
 			if (screenshotCapture != null)
 			{
-				Module1.yj(screenshotCapture);
+				Module1.DestroyScreenshotCapture(screenshotCapture);
 				Module1.delete((void*)screenshotCapture);
 				this.m_pscreenshotCapture = null;
 			}
 			CffmpegInput* ffmpegInput = this.m_ffmpegInput;
 			if (ffmpegInput != null)
 			{
-				Module1.uc(ffmpegInput);
+				Module1.DestroyInput(ffmpegInput);
 				Module1.delete((void*)ffmpegInput);
 				this.m_ffmpegInput = null;
 			}
 			CffmpegEncoder* ffmpegEncoder = this.m_pffmpegEncoder;
 			if (ffmpegEncoder != null)
 			{
-				Module1.tl(ffmpegEncoder);
+				Module1.DestroyEncoder(ffmpegEncoder);
 				Module1.delete((void*)ffmpegEncoder);
 				this.m_pffmpegEncoder = null;
 			}
@@ -437,19 +439,19 @@ public unsafe partial class Nffmpeg : IDisposable
 			{
 				fixed (byte* pixels = rgbBuffer)
 				{
-					return Module1.ts(this.m_pffmpegEncoder, frameStride, DateTime.Now.Ticks, pixels);
+					return Module1.EncodeFrame(this.m_pffmpegEncoder, frameStride, DateTime.Now.Ticks, pixels);
 				}
 			}
 		}
 
 		public void Test()
 		{
-			Module1.tw(this.m_pffmpegEncoder);
+			Module1.EncodeTestPicture(this.m_pffmpegEncoder);
 		}
 
 		public void TestCapture()
 		{
-			Module1.tx(this.m_pffmpegEncoder);
+			Module1.EncodeTestCapture(this.m_pffmpegEncoder);
 		}
 
 		public void Dispose()
@@ -508,12 +510,12 @@ public unsafe partial class Nffmpeg : IDisposable
 	{
 		public static void SetupMouseHook()
 		{
-			Module1.vf();
+			Module1.SetupMouseHook();
 		}
 
 		public static void RemoveMouseHook()
 		{
-			Module1.vg();
+			Module1.RemoveMouseHook();
 		}
 
 		public unsafe static IntPtr GetDesktopWindowPtr()

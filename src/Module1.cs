@@ -91,43 +91,43 @@ internal static unsafe class Module1
 		Marshal.FreeHGlobal((IntPtr)p);
 	}
 
-	public static void ach(void* p)
+	public static void FreeBuffer(void* p)
 	{
 		delete(p);
 	}
 
-	public static void adg(std.NativeValueB* target, std.NativeValueB* source)
+	public static void AssignNativeValueB(std.NativeValueB* target, std.NativeValueB* source)
 	{
 		*target = *source;
 	}
 
-	public static void abi(std.NativeValueC* target, std.NativeValueC* source)
+	public static void AssignNativeValueC(std.NativeValueC* target, std.NativeValueC* source)
 	{
 		*target = *source;
 	}
 
-	public static Cffmpeg* sg(Cffmpeg* p)
+	public static Cffmpeg* ConstructFfmpeg(Cffmpeg* p)
 	{
 		*p = default(Cffmpeg);
 		return p;
 	}
 
-	public static void sw(Cffmpeg* p)
+	public static void TestFfmpeg(Cffmpeg* p)
 	{
-		sn(p);
+		CloseFfmpegContext(p);
 		fixed (char* fileName = "test.mp4")
 		{
-			tk(&p->encoder, fileName, 320, 240, 25, NAVPixelFormat.AV_PIX_FMT_YUV420P);
+			ConstructEncoder(&p->encoder, fileName, 320, 240, 25, NAVPixelFormat.AV_PIX_FMT_YUV420P);
 		}
-		tw(&p->encoder);
+		EncodeTestPicture(&p->encoder);
 	}
 
-	public static void sn(Cffmpeg* p)
+	public static void CloseFfmpegContext(Cffmpeg* p)
 	{
-		tl(&p->encoder);
+		DestroyEncoder(&p->encoder);
 	}
 
-	public static CScreenshotCapture* yi(CScreenshotCapture* p, CRecordType type, IntPtr hwnd, int x, int y, int width, int height)
+	public static CScreenshotCapture* ConstructScreenshotCapture(CScreenshotCapture* p, CRecordType type, IntPtr hwnd, int x, int y, int width, int height)
 	{
 		int size = sizeof(CImageBuffer) + width * height * 4;
 		CImageBuffer* frame = (CImageBuffer*)Marshal.AllocHGlobal(size);
@@ -136,7 +136,7 @@ internal static unsafe class Module1
 		return p;
 	}
 
-	public static void ym(CScreenshotCapture* p, long ticks)
+	public static void CaptureScreenshot(CScreenshotCapture* p, long ticks)
 	{
 		IntPtr hwnd = p->type == CRecordType.SelectedWindow ? p->hwnd : (IntPtr)GetDesktopWindow();
 		int x = p->x;
@@ -144,17 +144,17 @@ internal static unsafe class Module1
 		if (p->type == CRecordType.TrackMouse)
 		{
 			// Centred on the hook's latest cursor point, kept inside the screen.
-			x = Math.Max(0, Math.Min(vj - p->width / 2, Win32.GetSystemMetrics(Win32.SM_CXSCREEN) - p->width));
-			y = Math.Max(0, Math.Min(vk - p->height / 2, Win32.GetSystemMetrics(Win32.SM_CYSCREEN) - p->height));
+			x = Math.Max(0, Math.Min(s_cursorX - p->width / 2, Win32.GetSystemMetrics(Win32.SM_CXSCREEN) - p->width));
+			y = Math.Max(0, Math.Min(s_cursorY - p->height / 2, Win32.GetSystemMetrics(Win32.SM_CYSCREEN) - p->height));
 		}
-		yo(p);
-		Win32.CopyWindowBits(hwnd, x, y, p->width, p->height, yk(p));
+		LockFrame(p);
+		Win32.CopyWindowBits(hwnd, x, y, p->width, p->height, GetFramePixels(p));
 		p->frame->stride = p->width * 4;
 		p->frame->ticks = ticks;
-		yp(p);
+		UnlockFrame(p);
 	}
 
-	public static CImageBuffer* yo(CScreenshotCapture* p)
+	public static CImageBuffer* LockFrame(CScreenshotCapture* p)
 	{
 		while (Interlocked.Exchange(ref p->frameLock, 1) != 0)
 		{
@@ -163,22 +163,22 @@ internal static unsafe class Module1
 		return p->frame->ticks != 0 ? p->frame : null;
 	}
 
-	public static byte* yk(CScreenshotCapture* p)
+	public static byte* GetFramePixels(CScreenshotCapture* p)
 	{
 		return (byte*)(p->frame + 1);
 	}
 
-	public static void yp(CScreenshotCapture* p)
+	public static void UnlockFrame(CScreenshotCapture* p)
 	{
 		Volatile.Write(ref p->frameLock, 0);
 	}
 
-	public static void yj(CScreenshotCapture* p)
+	public static void DestroyScreenshotCapture(CScreenshotCapture* p)
 	{
 		Marshal.FreeHGlobal((IntPtr)p->frame);
 	}
 
-	public static CffmpegEncoder* tk(CffmpegEncoder* p, char* fileName, int width, int height, int frameRate, NAVPixelFormat pixelFormat)
+	public static CffmpegEncoder* ConstructEncoder(CffmpegEncoder* p, char* fileName, int width, int height, int frameRate, NAVPixelFormat pixelFormat)
 	{
 		ProcessStartInfo startInfo = new ProcessStartInfo("ffmpeg") { RedirectStandardInput = true };
 		string pixelFormatName = pixelFormat.ToString().Substring("AV_PIX_FMT_".Length).ToLowerInvariant();
@@ -191,7 +191,7 @@ internal static unsafe class Module1
 		return p;
 	}
 
-	public static int ts(CffmpegEncoder* p, int stride, long ticks, byte* pixels)
+	public static int EncodeFrame(CffmpegEncoder* p, int stride, long ticks, byte* pixels)
 	{
 		if (p->nextSlot == 0)
 		{
@@ -212,7 +212,7 @@ internal static unsafe class Module1
 		return written;
 	}
 
-	public static void tw(CffmpegEncoder* p)
+	public static void EncodeTestPicture(CffmpegEncoder* p)
 	{
 		int width = p->width;
 		byte[] picture = new byte[width * p->height * 4];
@@ -230,22 +230,22 @@ internal static unsafe class Module1
 			fixed (byte* pixels = picture)
 			{
 				// Rounded up, so that each frame falls in a slot of its own.
-				ts(p, width * 4, now + (frame * 10000000L + p->frameRate - 1) / p->frameRate, pixels);
+				EncodeFrame(p, width * 4, now + (frame * 10000000L + p->frameRate - 1) / p->frameRate, pixels);
 			}
 		}
 	}
 
-	public static void tx(CffmpegEncoder* p)
+	public static void EncodeTestCapture(CffmpegEncoder* p)
 	{
 		byte[] picture = new byte[p->width * p->height * 4];
 		fixed (byte* pixels = picture)
 		{
 			Win32.CopyWindowBits((IntPtr)GetDesktopWindow(), 0, 0, p->width, p->height, pixels);
-			ts(p, p->width * 4, DateTime.Now.Ticks, pixels);
+			EncodeFrame(p, p->width * 4, DateTime.Now.Ticks, pixels);
 		}
 	}
 
-	public static void tl(CffmpegEncoder* p)
+	public static void DestroyEncoder(CffmpegEncoder* p)
 	{
 		if (p->process == IntPtr.Zero)
 		{
@@ -260,39 +260,39 @@ internal static unsafe class Module1
 		p->process = IntPtr.Zero;
 	}
 
-	public static void uc(CffmpegInput* p)
+	public static void DestroyInput(CffmpegInput* p)
 	{
 		// An audio input holds nothing of its own to release here.
 	}
 
 	/// <summary>The mouse hook's procedure, kept alive while it is installed.</summary>
-	private static Win32.HookProc vh;
+	private static Win32.HookProc s_hookProc;
 
-	private static IntPtr vi;
+	private static IntPtr s_hook;
 
 	/// <summary>The latest cursor point the hook saw.</summary>
-	private static int vj;
+	private static int s_cursorX;
 
-	private static int vk;
+	private static int s_cursorY;
 
-	public static void vf()
+	public static void SetupMouseHook()
 	{
-		vh = vm;
-		vi = Win32.SetWindowsHookEx(Win32.WH_MOUSE_LL, vh, IntPtr.Zero, 0);
+		s_hookProc = MouseHookProc;
+		s_hook = Win32.SetWindowsHookEx(Win32.WH_MOUSE_LL, s_hookProc, IntPtr.Zero, 0);
 	}
 
-	public static void vg()
+	public static void RemoveMouseHook()
 	{
-		Win32.UnhookWindowsHookEx(vi);
+		Win32.UnhookWindowsHookEx(s_hook);
 	}
 
-	private static IntPtr vm(int nCode, IntPtr wParam, IntPtr lParam)
+	private static IntPtr MouseHookProc(int nCode, IntPtr wParam, IntPtr lParam)
 	{
 		// lParam is an MSLLHOOKSTRUCT, whose first member is the point.
 		if (nCode >= 0)
 		{
-			vj = ((int*)lParam)[0];
-			vk = ((int*)lParam)[1];
+			s_cursorX = ((int*)lParam)[0];
+			s_cursorY = ((int*)lParam)[1];
 		}
 		return IntPtr.Zero;
 	}
@@ -312,7 +312,7 @@ namespace AppLib
 			Cffmpeg* pffmpeg = this.m_pffmpeg;
 			if (pffmpeg != null)
 			{
-				Module1.sn(pffmpeg);
+				Module1.CloseFfmpegContext(pffmpeg);
 				Module1.delete((void*)pffmpeg);
 				this.m_pffmpeg = null;
 			}
