@@ -66,12 +66,11 @@ namespace msclr
 			{
 				if (disposing)
 				{
-					sbyte* ptr = this._ptr;
-					if (ptr != null)
+					if (this._ptr != null)
 					{
 						// Frees the buffer on both the dispose path and the finalizer path. _ptr
 						// is left as it is afterwards.
-						Module1.FreeBuffer((void*)ptr);
+						Module1.FreeBuffer(this._ptr);
 					}
 				}
 				else
@@ -88,10 +87,9 @@ namespace msclr
 
 			private unsafe void FreePointer()
 			{
-				sbyte* ptr = this._ptr;
-				if (ptr != null)
+				if (this._ptr != null)
 				{
-					Module1.FreeBuffer((void*)ptr);
+					Module1.FreeBuffer(this._ptr);
 				}
 			}
 
@@ -107,8 +105,7 @@ namespace msclr
 			{
 				// A null string yields IntPtr.Zero, so the caller's pointer is set to null and
 				// nothing is freed later.
-				IntPtr intPtr = Marshal.StringToHGlobalUni(_from_object);
-				this._ip = intPtr;
+				this._ip = Marshal.StringToHGlobalUni(_from_object);
 				*_to_object = (char*)this._ip.ToPointer();
 			}
 
@@ -222,31 +219,29 @@ public unsafe partial class Nffmpeg : IDisposable
 			// Allocates 72 raw bytes for the native object, then constructs it in place with
 			// ConstructFfmpeg.
 			Cffmpeg* ptr = (Cffmpeg*)Module1.@new(72U);
-			// The flag is set on both branches, so the finally deletes the block only when
+			// constructed is set on both branches, so the finally deletes the block only when
 			// ConstructFfmpeg throws.
-			bool flag = false;
+			bool constructed = false;
 			try
 			{
-				Cffmpeg* pffmpeg;
 				if (ptr != null)
 				{
-					pffmpeg = Module1.ConstructFfmpeg(ptr);
-					flag = true;
+					this.m_pffmpeg = Module1.ConstructFfmpeg(ptr);
+					constructed = true;
 				}
 				else
 				{
 					// If allocation returned null, m_pffmpeg stays null and every later call
 					// receives a null pointer.
-					pffmpeg = (Cffmpeg*)null;
-					flag = true;
+					this.m_pffmpeg = null;
+					constructed = true;
 				}
-				this.m_pffmpeg = pffmpeg;
 			}
 			finally
 			{
-				if (!flag)
+				if (!constructed)
 				{
-					Module1.delete((void*)ptr);
+					Module1.delete(ptr);
 				}
 			}
 		}
@@ -321,18 +316,14 @@ public unsafe partial class Nffmpeg : IDisposable
 
 		private void ThreadCaptureScreen()
 		{
-			if (this.m_isRunning)
+			while (this.m_isRunning)
 			{
-				while (this.m_isRunning)
-				{
-					// The wait comes before m_isRunning is checked again. After m_isRunning is
-					// cleared, the thread still blocks until one more Set arrives.
-					this.m_screenCaptureAutoResetEvent.WaitOne();
-					DateTime dateTime = DateTime.Now;
-					// The timestamp is local time in 100 ns ticks. For example, a 30 fps timer
-					// spaces captures about 333,333 ticks apart.
-					Module1.CaptureScreenshot(this.m_pscreenshotCapture, dateTime.Ticks);
-				}
+				// The wait comes before m_isRunning is checked again. After m_isRunning is
+				// cleared, the thread still blocks until one more Set arrives.
+				this.m_screenCaptureAutoResetEvent.WaitOne();
+				// The timestamp is local time in 100 ns ticks. For example, a 30 fps timer
+				// spaces captures about 333,333 ticks apart.
+				Module1.CaptureScreenshot(this.m_pscreenshotCapture, DateTime.Now.Ticks);
 			}
 		}
 
@@ -344,8 +335,7 @@ public unsafe partial class Nffmpeg : IDisposable
 			{
 				this.m_videoEncodeAutoResetEvent.WaitOne();
 				CImageBuffer* imageBufferPtr = Module1.LockFrame(this.m_pscreenshotCapture);
-				object obj = this;
-				Monitor.Enter(obj);
+				Monitor.Enter(this);
 				try
 				{
 					if (imageBufferPtr != null)
@@ -359,7 +349,7 @@ public unsafe partial class Nffmpeg : IDisposable
 				}
 				finally
 				{
-					Monitor.Exit(obj);
+					Monitor.Exit(this);
 					// Runs in finally, outside the lock, on every pass, including when LockFrame
 					// returned null or EncodeFrame threw. Each LockFrame call is therefore always
 					// paired with an UnlockFrame call.
@@ -400,21 +390,21 @@ public unsafe partial class Nffmpeg : IDisposable
 			if (screenshotCapture != null)
 			{
 				Module1.DestroyScreenshotCapture(screenshotCapture);
-				Module1.delete((void*)screenshotCapture);
+				Module1.delete(screenshotCapture);
 				this.m_pscreenshotCapture = null;
 			}
 			CffmpegInput* ffmpegInput = this.m_ffmpegInput;
 			if (ffmpegInput != null)
 			{
 				Module1.DestroyInput(ffmpegInput);
-				Module1.delete((void*)ffmpegInput);
+				Module1.delete(ffmpegInput);
 				this.m_ffmpegInput = null;
 			}
 			CffmpegEncoder* ffmpegEncoder = this.m_pffmpegEncoder;
 			if (ffmpegEncoder != null)
 			{
 				Module1.DestroyEncoder(ffmpegEncoder);
-				Module1.delete((void*)ffmpegEncoder);
+				Module1.delete(ffmpegEncoder);
 				this.m_pffmpegEncoder = null;
 			}
 		}
@@ -520,12 +510,9 @@ public unsafe partial class Nffmpeg : IDisposable
 
 		public unsafe static IntPtr GetDesktopWindowPtr()
 		{
-			IntPtr result;
 			// Win32 GetDesktopWindow returns the desktop window handle, which is used as the
 			// whole-screen capture target.
-			NativeWindowHandle* ptr = Module1.GetDesktopWindow();
-			result = new IntPtr((void*)ptr);
-			return result;
+			return new IntPtr(Module1.GetDesktopWindow());
 		}
 	}
 	/// <summary>
