@@ -340,11 +340,9 @@ public unsafe partial class Nffmpeg : IDisposable
 				{
 					if (imageBufferPtr != null)
 					{
-						// Reads the frame header by raw offset: an int at byte 0 and a long at
-						// byte 8. Changing the native CImageBuffer layout breaks this call
-						// silently. The encode call runs under the lock on this, so it never
-						// overlaps other code that locks this instance.
-						Module1.EncodeFrame(this.m_pffmpegEncoder, *(int*)imageBufferPtr, *(long*)((byte*)imageBufferPtr + 8), Module1.GetFramePixels(this.m_pscreenshotCapture));
+						// The encode call runs under the lock on this, so it never overlaps other
+						// code that locks this instance.
+						Module1.EncodeFrame(this.m_pffmpegEncoder, imageBufferPtr->stride, imageBufferPtr->ticks, Module1.GetFramePixels(this.m_pscreenshotCapture));
 					}
 				}
 				finally
