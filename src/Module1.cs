@@ -199,7 +199,7 @@ internal static unsafe class Module1
 		}
 		// The frame fills every slot from the next unwritten one up to its own: a skipped tick
 		// repeats it, and a slot already written drops it.
-		long slot = (ticks - p->firstTicks) * p->frameRate / 10000000L;
+		long slot = (ticks - p->firstTicks) * p->frameRate / TimeSpan.TicksPerSecond;
 		Stream input = ((Process)GCHandle.FromIntPtr(p->process).Target).StandardInput.BaseStream;
 		int written = 0;
 		for (; p->nextSlot <= slot; p->nextSlot++, written++)
@@ -230,7 +230,7 @@ internal static unsafe class Module1
 			fixed (byte* pixels = picture)
 			{
 				// Rounded up, so that each frame falls in a slot of its own.
-				EncodeFrame(p, width * 4, now + (frame * 10000000L + p->frameRate - 1) / p->frameRate, pixels);
+				EncodeFrame(p, width * 4, now + (frame * TimeSpan.TicksPerSecond + p->frameRate - 1) / p->frameRate, pixels);
 			}
 		}
 	}
