@@ -313,7 +313,7 @@ namespace AppLib
 			if (pffmpeg != null)
 			{
 				Module1.CloseFfmpegContext(pffmpeg);
-				Module1.delete((void*)pffmpeg);
+				Module1.delete(pffmpeg);
 				this.m_pffmpeg = null;
 			}
 		}
